@@ -1,0 +1,159 @@
+using DataLib.Common;
+using KMSEntityLib;
+using KMSEntityLib.SystemEnum;
+using Kiosk.Remoting;
+using log4net;
+using System;
+using System.Threading.Tasks;
+using System.Linq;
+using System.IO;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using DataLib.DataModel;
+
+namespace MonitorModule
+{
+    class Program
+    {
+        /// <summary>
+        /// Keys are the lower-cased Module names, so console lookups must use lower-case text;
+        /// "reboot" and "startup" check the raw argument, so "Middleware" fails where "middleware"
+        /// succeeds.
+        /// </summary>
+        private static Dictionary<string, Module> ModuleMap = Enum.GetValues(typeof(Module)).Cast<Module>().ToDictionary(d => d.ToString().ToLower(), d => d);
+        private static MonitorManager wm { get; set; }
+        static void Main(string[] args)
+        {
+            var mConnection = KioskRemoting.GetRemotingInstance(Module.Monitor.ToString());
+            var logger = LogHelper.GeneruteLogger(typeof(MonitorManager), "MonitorManager");
+
+            MonitorManager.WatchMode mode = MonitorManager.WatchMode.Both;
+            // A missing or unparsable first argument leaves mode at Both, because TryParse only
+            // assigns a value on success.
+            if (args.Length > 0) Enum.TryParse(args[0], out mode);
+            // The manager is built on a worker thread so the console loop starts at once; a
+            // command typed before construction finishes sees wm as null.
+            Task.Factory.StartNew(() => { wm = new MonitorManager(mConnection, logger, mode); });
+            string cmd = string.Empty;
+            string[] cmds;
+            while ((true))
+            {
+                Console.Write("command >");
+                cmd = Console.ReadLine();
+                // Both separators are the same character, so "module-reboot-monitor" splits into
+                // three parts; an empty line yields one empty part and is ignored below.
+                cmds = cmd.Split('-', '-');
+                if (CmdMap.ContainsKey(cmds[0].ToLower()))
+                {
+                    // The handler gets the whole split array, with the command word still at index
+                    // 0.
+                    CmdMap[cmds[0].ToLower()](cmds);
+                }
+                else if (!string.IsNullOrWhiteSpace(cmds[0]))
+                {
+                    Console.WriteLine("[{0}] is invalid Command ", cmds[0]);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each action takes the text after the second dash, or null when none was typed;
+        /// "startmonitor" and "stopmonitor" ignore it.
+        /// </summary>
+        static Dictionary<string, Action<string>> ModuleCmd = new Dictionary<string, Action<string>>()
+        {
+            {
+                "startmonitor",(string m)=>{
+                    wm.ModuleManager.StartupMonitor();
+                }},
+             {
+                "stopmonitor",(string m)=>{
+                     wm.ModuleManager.StopMonitor();
+                }},
+             {
+                "reboot",(string m)=>{
+                   if(ModuleMap.ContainsKey(m))
+                   {
+                        Console.Write("Start Reboot Module [{0}]",m);
+                        // The job id is 0 because a console reboot has no job to report back to.
+                        wm.ModuleManager.RebootModule(new ModuleModel(ModuleMap[m.ToLower()]),0);
+                   }
+                   else
+                   {
+                        Console.Write("[{0}] is invalid Module", m);
+                   }
+
+                }},
+                  {
+                "startup",(string m)=>{
+                    if(ModuleMap.ContainsKey(m))
+                   {
+                        Console.Write("Start Reboot Module [{0}]",m);
+                        wm.ModuleManager.StartupModule(new ModuleModel(ModuleMap[m.ToLower()]));
+                   }
+                   else
+                   {
+                        Console.Write("[{0}] is invalid Module", m);
+                   }
+                }},
+        };
+
+        /// <summary>
+        /// Every device action is an empty body, so "device" commands are accepted and do nothing.
+        /// </summary>
+        static Dictionary<string, Action<string>> DeviceCmd = new Dictionary<string, Action<string>>()
+        {
+            {
+                "startmonitor",(string m)=>{
+
+                }},
+             {
+                "stopmonitor",(string m)=>{
+
+                }},
+             {
+                "reboot",(string m)=>{
+
+                }},
+                  {
+                "startup",(string m)=>{
+
+                }},
+        };
+
+        static Dictionary<string, Action<string[]>> CmdMap = new Dictionary<string, Action<string[]>>()
+        {
+            {
+                "help",(string[] a)=>{
+
+                    // The help text is read from the current working directory, not from the
+                    // executable's folder.
+                    File.ReadAllLines(Path.Combine(Directory.GetCurrentDirectory(), "MonitorCmd.txt")).ToList().ForEach(l=>{
+                        Console.WriteLine(l);
+                    });
+                }
+            },
+            {
+                "module",
+                (string[] cmd)=>{
+
+                    // The sub-command must match a ModuleCmd key exactly, lower case, and must be
+                    // present; "module" alone or an unknown sub-command throws out of the console
+                    // loop.
+                    ModuleCmd[cmd[1]](cmd.Length>2?cmd[2]:null);
+
+                }
+            },
+            {
+                "device",
+                (string[] cmd)=>{
+
+
+                    DeviceCmd[cmd[1]](cmd.Length>2?cmd[2]:null);
+
+                }
+            }
+        };
+
+    }
+}
