@@ -16,9 +16,8 @@ namespace MonitorModule
     class Program
     {
         /// <summary>
-        /// Keys are the lower-cased Module names, so console lookups must use lower-case text;
-        /// "reboot" and "startup" check the raw argument, so "Middleware" fails where "middleware"
-        /// succeeds.
+        /// Keys are the lower-cased Module names; "reboot" and "startup" look the argument up in
+        /// lower case, so "Middleware" and "middleware" name the same module.
         /// </summary>
         private static Dictionary<string, Module> ModuleMap = Enum.GetValues(typeof(Module)).Cast<Module>().ToDictionary(d => d.ToString().ToLower(), d => d);
         private static MonitorManager wm { get; set; }
@@ -72,7 +71,7 @@ namespace MonitorModule
                 }},
              {
                 "reboot",(string m)=>{
-                   if(ModuleMap.ContainsKey(m))
+                   if(ModuleMap.ContainsKey(m.ToLower()))
                    {
                         Console.Write("Start Reboot Module [{0}]",m);
                         // The job id is 0 because a console reboot has no job to report back to.
@@ -86,7 +85,7 @@ namespace MonitorModule
                 }},
                   {
                 "startup",(string m)=>{
-                    if(ModuleMap.ContainsKey(m))
+                    if(ModuleMap.ContainsKey(m.ToLower()))
                    {
                         Console.Write("Start Reboot Module [{0}]",m);
                         wm.ModuleManager.StartupModule(new ModuleModel(ModuleMap[m.ToLower()]));
@@ -99,25 +98,26 @@ namespace MonitorModule
         };
 
         /// <summary>
-        /// Every device action is an empty body, so "device" commands are accepted and do nothing.
+        /// Each action takes the device name after the second dash and runs it through DeviceManager.
         /// </summary>
         static Dictionary<string, Action<string>> DeviceCmd = new Dictionary<string, Action<string>>()
         {
             {
                 "startmonitor",(string m)=>{
-
+                    wm.DeviceManager.StartupMonitor();
                 }},
              {
                 "stopmonitor",(string m)=>{
-
+                    wm.DeviceManager.StopMonitor();
                 }},
              {
                 "reboot",(string m)=>{
-
+                    wm.DeviceManager.DeviceMap.Remove(m);
+                    wm.DeviceManager.GetDevice(m);
                 }},
                   {
                 "startup",(string m)=>{
-
+                    wm.DeviceManager.GetDevice(m);
                 }},
         };
 
