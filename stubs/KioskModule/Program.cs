@@ -1,0 +1,69 @@
+// Stand-in for the kiosk's other modules (Middleware, KioskUI, UI, KioskCommand, MonitorModule, KioskMonitor),
+// host programs that are not in this repository. It plays the module named by its own file name:
+// records its path and the status OK every second, answers ModuleStatus with OK, prints every message it
+// receives, and sends each line of a redirected standard input, "<target> <Command> [Parmas]", as a request.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using DataLib.Common;
+using DataLib.DataModel;
+using Kiosk.Remoting;
+using KMSEntityLib.SystemEnum;
+using Newtonsoft.Json;
+
+namespace KioskModule
+{
+    class Program
+    {
+        static void Main()
+        {
+            var exe = System.Reflection.Assembly.GetEntryAssembly().Location;
+            var module = (Module)Enum.Parse(typeof(Module), Path.GetFileNameWithoutExtension(exe));
+            // Mono names a process after its runtime binary: run again under a copy of it named after the module,
+            // so that the monitor finds this process by the module's name
+            var runtime = Path.ChangeExtension(exe, null);
+            if (Process.GetCurrentProcess().MainModule.FileName != runtime)
+            {
+                if (!File.Exists(runtime))
+                    File.Copy(Process.GetCurrentProcess().MainModule.FileName, runtime);
+                Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\"") { UseShellExecute = false });
+                return;
+            }
+            var conn = KioskRemoting.GetRemotingInstance(module.ToString());
+            conn.ReceiveMessage += (sender, args) =>
+            {
+                Console.WriteLine("[{0}] from {1}: {2}", module, args.SourceAppcliction, args.Message<string>());
+                if (args.Message<ModuleRequestDataModel>().Command == ModuleRequestCommand.ModuleStatus)
+                    args.Result = ModuleStatusEnum.OK;
+            };
+            var alive = new Timer(_ =>
+            {
+                RegistryHelper.SetModulPath(module);
+                RegistryHelper.SetModulStatus(module, ModuleStatusEnum.OK);
+            }, null, 0, 1000);
+
+            string line;
+            while (Console.IsInputRedirected && (line = Console.ReadLine()) != null)
+            {
+                var parts = line.Split(new[] { ' ' }, 3);
+                try
+                {
+                    var request = new ModuleRequestDataModel
+                    {
+                        Command = (ModuleRequestCommand)Enum.Parse(typeof(ModuleRequestCommand), parts[1]),
+                        Parmas = parts.Length > 2 ? parts[2] : null
+                    };
+                    var reply = conn.SendMessage<ModuleRequestDataModel, object>(parts[0], request, 30);
+                    Console.WriteLine("[{0}] reply from {1}: {2}", module, parts[0], JsonConvert.SerializeObject(reply));
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("[{0}] {1}", module, e.Message);
+                }
+            }
+            Thread.Sleep(Timeout.Infinite);
+            GC.KeepAlive(alive);
+        }
+    }
+}
