@@ -14,7 +14,7 @@ cp stubs/KioskModule/bin/Debug/net48/*.dll $run/
 for m in Middleware KioskUI UI KioskCommand MonitorModule KioskMonitor; do
   cp stubs/KioskModule/bin/Debug/net48/KioskModule.exe $run/$m.exe
   touch $run/$m.in
-  tail -f $run/$m.in | mono $run/$m.exe > $run/$m.log 2>&1 &
+  tail -f $run/$m.in | mono $run/$m.exe requests > $run/$m.log 2>&1 &
 done
 sleep 5 # the stand-ins record their paths and status before the monitor's first check
 cd $out

@@ -1,7 +1,8 @@
 // Stand-in for the kiosk's other modules (Middleware, KioskUI, UI, KioskCommand, MonitorModule, KioskMonitor),
 // host programs that are not in this repository. It plays the module named by its own file name:
 // records its path and the status OK every second, answers ModuleStatus with OK, prints every message it
-// receives, and sends each line of a redirected standard input, "<target> <Command> [Parmas]", as a request.
+// receives, and, when started with an argument (the monitor starts it with none), sends each line of its
+// standard input, "<target> <Command> [Parmas]", as a request.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -16,7 +17,7 @@ namespace KioskModule
 {
     class Program
     {
-        static void Main()
+        static void Main(string[] args)
         {
             var exe = System.Reflection.Assembly.GetEntryAssembly().Location;
             var module = (Module)Enum.Parse(typeof(Module), Path.GetFileNameWithoutExtension(exe));
@@ -27,7 +28,7 @@ namespace KioskModule
             {
                 if (!File.Exists(runtime))
                     File.Copy(Process.GetCurrentProcess().MainModule.FileName, runtime);
-                Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\"") { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false });
                 return;
             }
             var conn = KioskRemoting.GetRemotingInstance(module.ToString());
@@ -44,7 +45,7 @@ namespace KioskModule
             }, null, 0, 1000);
 
             string line;
-            while (Console.IsInputRedirected && (line = Console.ReadLine()) != null)
+            while (args.Length > 0 && (line = Console.ReadLine()) != null)
             {
                 var parts = line.Split(new[] { ' ' }, 3);
                 try
