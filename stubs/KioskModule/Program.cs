@@ -24,19 +24,20 @@ namespace KioskModule
             // Mono names a process after its runtime binary: run again under a copy of it named after the module,
             // so that the monitor finds this process by the module's name
             var runtime = Path.ChangeExtension(exe, null);
-            if (Process.GetCurrentProcess().MainModule.FileName != runtime)
+            var current = Process.GetCurrentProcess().MainModule.FileName;
+            if (current != runtime)
             {
                 if (!File.Exists(runtime))
-                    File.Copy(Process.GetCurrentProcess().MainModule.FileName, runtime);
+                    File.Copy(current, runtime);
                 Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false });
                 return;
             }
             var conn = KioskRemoting.GetRemotingInstance(module.ToString());
-            conn.ReceiveMessage += (sender, args) =>
+            conn.ReceiveMessage += (sender, e) =>
             {
-                Console.WriteLine("[{0}] from {1}: {2}", module, args.SourceAppcliction, args.Message<string>());
-                if (args.Message<ModuleRequestDataModel>().Command == ModuleRequestCommand.ModuleStatus)
-                    args.Result = ModuleStatusEnum.OK;
+                Console.WriteLine("[{0}] from {1}: {2}", module, e.SourceAppcliction, e.Message<string>());
+                if (e.Message<ModuleRequestDataModel>().Command == ModuleRequestCommand.ModuleStatus)
+                    e.Result = ModuleStatusEnum.OK;
             };
             var alive = new Timer(_ =>
             {
