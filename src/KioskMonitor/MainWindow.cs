@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 using System.Windows;
 using System.Threading;
@@ -133,7 +135,7 @@ namespace KioskMonitor
       get
       {
         int result = 3;
-        int.TryParse(LaunchDelayTime.Text, out result);
+        if (!int.TryParse(LaunchDelayTime.Text, out result)) result = 3;
         return result;
       }
     }
@@ -162,6 +164,8 @@ namespace KioskMonitor
     /// </summary>
     private void FindScreensavers()
     {
+      // Sysnative is there only for a 32-bit process on 64-bit Windows
+      if (Directory.Exists(@"C:\Windows\Sysnative\"))
       foreach (string fi in Directory.EnumerateFiles(@"C:\Windows\Sysnative\", "*.scr"))
       {
         _screensaverList.Add(fi);
@@ -198,7 +202,9 @@ namespace KioskMonitor
       TargetTime.Text = Properties.Settings.Default.ScreenSaverTime.ToString();
       BatchFile.Text = Properties.Settings.Default.LaunchFile;
       User.Text = Properties.Settings.Default.User;
-      Password.Text = Properties.Settings.Default.Password;
+      // the password is kept encrypted for this Windows user; one that does not decrypt is left blank
+      try { Password.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Properties.Settings.Default.Password), null, DataProtectionScope.CurrentUser)); }
+      catch (Exception) { }
 
       _running = Properties.Settings.Default.IsRunning;
       UpdateToggleRunningButton();
@@ -215,7 +221,7 @@ namespace KioskMonitor
       Properties.Settings.Default.ScreenSaverTime = CurrentTargetTime;
       Properties.Settings.Default.LaunchFile = BatchFile.Text;
       Properties.Settings.Default.IsRunning = _running;
-      Properties.Settings.Default.Password = Password.Text;
+      Properties.Settings.Default.Password = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password.Text), null, DataProtectionScope.CurrentUser));
       Properties.Settings.Default.User = User.Text;
       Properties.Settings.Default.Save();
     }
@@ -329,7 +335,7 @@ namespace KioskMonitor
       if (screensaverBox.SelectedItem != null)
       {
         string filename = screensaverBox.SelectedItem.ToString();
-        Execute("\"" + filename + "\" /");
+        Execute("\"" + filename + "\" /s");
       }
     }
 

@@ -101,7 +101,7 @@ namespace MonitorModule
                 // All over an empty dictionary returns true, so with no devices configured this
                 // reads as initialised. Each entry turns true once its load attempt ends, whether
                 // it worked or failed, because GetDevice sets it in finally.
-                return DeviceCreated.All(d => d.Value);
+                lock (DeviceCreated) return DeviceCreated.All(d => d.Value);
 
             }
         }
@@ -119,6 +119,7 @@ namespace MonitorModule
             var dict = new Dictionary<string, string>();
             var deviceclassList = new List<DeviceStatusClass>();
             //取出各元件DeviceInfo
+            lock (DeviceMap)
             foreach (var obj in DeviceMap)
             {
                 var deviceclass = new DeviceStatusClass();
@@ -200,15 +201,16 @@ namespace MonitorModule
         {
 
             IDeviceComponent Result;
+            lock (DeviceMap)
             if (DeviceMap.ContainsKey(devicName))
             {
 
 
-                Console.WriteLine(devicName + " is Not Exist");
-                PostToMiddleWare(devicName + " is Not Exist", devicName);
+                // A loaded device is returned as it is; that is no error.
+                Console.WriteLine(devicName + " is Exist");
 
-                logger.Error(devicName + " is Not Exist");
-                DeviceCreated[devicName] = true;
+                logger.Info(devicName + " is Exist");
+                lock (DeviceCreated) DeviceCreated[devicName] = true;
 
                 return DeviceMap[devicName];
 
@@ -266,8 +268,9 @@ namespace MonitorModule
 
                     MyObject.CreateInstance();
 
-                    // Several load tasks write to DeviceMap. An entry is added only if the name is
-                    // not already there.
+                    // Several load tasks write to DeviceMap, one at a time under its lock. An entry
+                    // is added only if the name is not already there.
+                    lock (DeviceMap)
                     if (!DeviceMap.ContainsKey(devicName))
                     {
                         DeviceMap.Add(devicName, MyObject);
@@ -309,7 +312,7 @@ namespace MonitorModule
             {
                 // The device is marked as attempted in every case, which is what DeviceInited
                 // counts.
-                DeviceCreated[devicName] = true;
+                lock (DeviceCreated) DeviceCreated[devicName] = true;
 
             }
             return Result;
@@ -370,7 +373,7 @@ namespace MonitorModule
             {
                 // The flag is added as false before the task starts, so DeviceInited stays false
                 // until every load task has finished.
-                DeviceCreated.Add(d.DeviceName, false);
+                lock (DeviceCreated) DeviceCreated.Add(d.DeviceName, false);
                 // Each device loads on its own task. The constructor does not wait for them.
                 Task.Factory.StartNew(() =>
                     {
@@ -383,6 +386,7 @@ namespace MonitorModule
                             logger.Error(exp);
                         }
 
+                        lock (DeviceMap)
                         logger.Info(string.Format("Device[{0}] is Ready", string.Join(",", DeviceMap.Select(di => di.Key).ToArray())));
 
 

@@ -256,8 +256,9 @@ namespace MonitorModule
                         {
                             tasks.Add(Task.Factory.StartNew(() =>
                             {
-                                p.WaitForExit(5000);
-                                p.Kill();
+                                // One that exits by itself within the 5 s is not killed.
+                                if (!p.WaitForExit(5000))
+                                    p.Kill();
                                 p.Close();
                                 p.Dispose();
                             }));
@@ -337,7 +338,10 @@ namespace MonitorModule
                         WindowStyle = (md.Module == Module.UI ? ProcessWindowStyle.Maximized : ProcessWindowStyle.Hidden),
                         FileName = RegistryHelper.GetModulPath(md.Module)
                     };
-                    System.Diagnostics.Process.Start(startInfo);
+                    // A module with no recorded path, or whose program is gone, is logged and tried
+                    // again by the watchdog; the watchdog itself goes on.
+                    try { System.Diagnostics.Process.Start(startInfo); }
+                    catch (Exception exp) { logger.Error(string.Format("Start {0} Exception : {1}", md.Module, exp)); }
 
 
 

@@ -416,12 +416,12 @@ namespace MonitorModule
                 if (mode == WatchMode.Both || mode == WatchMode.Device)
                     taskStopMonitor.Add(Task.Factory.StartNew(() =>
                     {
-                        this.DeviceManager.StartupMonitor();
+                        this.DeviceManager.StopMonitor();
                     }));
                 if (mode == WatchMode.Both || mode == WatchMode.Module)
                     taskStopMonitor.Add(Task.Factory.StartNew(() =>
                     {
-
+                        this.ModuleManager.StopMonitor();
                     }));
 
                 Task.WaitAll(taskStopMonitor.ToArray());

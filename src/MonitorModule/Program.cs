@@ -31,14 +31,16 @@ namespace MonitorModule
             // assigns a value on success.
             if (args.Length > 0) Enum.TryParse(args[0], out mode);
             // The manager is built on a worker thread so the console loop starts at once; a
-            // command typed before construction finishes sees wm as null.
-            Task.Factory.StartNew(() => { wm = new MonitorManager(mConnection, logger, mode); });
+            // command typed before construction finishes waits for it.
+            var init = Task.Factory.StartNew(() => { wm = new MonitorManager(mConnection, logger, mode); });
             string cmd = string.Empty;
             string[] cmds;
             while ((true))
             {
                 Console.Write("command >");
                 cmd = Console.ReadLine();
+                // Once the input has ended no more commands come; the watchers go on running.
+                if (cmd == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
                 // Both separators are the same character, so "module-reboot-monitor" splits into
                 // three parts; an empty line yields one empty part and is ignored below.
                 cmds = cmd.Split('-', '-');
@@ -46,6 +48,7 @@ namespace MonitorModule
                 {
                     // The handler gets the whole split array, with the command word still at index
                     // 0.
+                    init.Wait();
                     CmdMap[cmds[0].ToLower()](cmds);
                 }
                 else if (!string.IsNullOrWhiteSpace(cmds[0]))
@@ -71,7 +74,7 @@ namespace MonitorModule
                 }},
              {
                 "reboot",(string m)=>{
-                   if(ModuleMap.ContainsKey(m.ToLower()))
+                   if(m != null && ModuleMap.ContainsKey(m.ToLower()))
                    {
                         Console.Write("Start Reboot Module [{0}]",m);
                         // The job id is 0 because a console reboot has no job to report back to.
@@ -85,7 +88,7 @@ namespace MonitorModule
                 }},
                   {
                 "startup",(string m)=>{
-                    if(ModuleMap.ContainsKey(m.ToLower()))
+                    if(m != null && ModuleMap.ContainsKey(m.ToLower()))
                    {
                         Console.Write("Start Reboot Module [{0}]",m);
                         wm.ModuleManager.StartupModule(new ModuleModel(ModuleMap[m.ToLower()]));
@@ -112,7 +115,7 @@ namespace MonitorModule
                 }},
              {
                 "reboot",(string m)=>{
-                    wm.DeviceManager.DeviceMap.Remove(m);
+                    lock (wm.DeviceManager.DeviceMap) wm.DeviceManager.DeviceMap.Remove(m);
                     wm.DeviceManager.GetDevice(m);
                 }},
                   {
@@ -126,9 +129,8 @@ namespace MonitorModule
             {
                 "help",(string[] a)=>{
 
-                    // The help text is read from the current working directory, not from the
-                    // executable's folder.
-                    File.ReadAllLines(Path.Combine(Directory.GetCurrentDirectory(), "MonitorCmd.txt")).ToList().ForEach(l=>{
+                    // The help text is read from the executable's folder, wherever it was started from.
+                    File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MonitorCmd.txt")).ToList().ForEach(l=>{
                         Console.WriteLine(l);
                     });
                 }
@@ -137,10 +139,12 @@ namespace MonitorModule
                 "module",
                 (string[] cmd)=>{
 
-                    // The sub-command must match a ModuleCmd key exactly, lower case, and must be
-                    // present; "module" alone or an unknown sub-command throws out of the console
-                    // loop.
-                    ModuleCmd[cmd[1]](cmd.Length>2?cmd[2]:null);
+                    // The sub-command matches a ModuleCmd key in any letter case; "module" alone or
+                    // an unknown sub-command is reported as invalid.
+                    if (cmd.Length > 1 && ModuleCmd.ContainsKey(cmd[1].ToLower()))
+                        ModuleCmd[cmd[1].ToLower()](cmd.Length>2?cmd[2]:null);
+                    else
+                        Console.WriteLine("[{0}] is invalid Command ", string.Join("-", cmd));
 
                 }
             },
@@ -148,8 +152,13 @@ namespace MonitorModule
                 "device",
                 (string[] cmd)=>{
 
-
-                    DeviceCmd[cmd[1]](cmd.Length>2?cmd[2]:null);
+                    // As for "module"; a device that cannot be loaded has been reported by GetDevice
+                    // when it throws, and the console goes on.
+                    if (cmd.Length > 1 && DeviceCmd.ContainsKey(cmd[1].ToLower()))
+                        try { DeviceCmd[cmd[1].ToLower()](cmd.Length>2?cmd[2]:null); }
+                        catch (Exception e) { Console.WriteLine(e.Message); }
+                    else
+                        Console.WriteLine("[{0}] is invalid Command ", string.Join("-", cmd));
 
                 }
             }

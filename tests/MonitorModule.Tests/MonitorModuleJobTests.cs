@@ -3,6 +3,7 @@ using System.Threading;
 using DataLib.Common;
 using DataLib.DataModel;
 using KMSEntityLib.SystemEnum;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MonitorModule.Tests
@@ -31,13 +32,19 @@ namespace MonitorModule.Tests
         }
 
         [Fact]
-        public void Help_prints_the_commands_and_an_unknown_word_is_invalid()
+        public void Help_prints_the_commands_and_an_unknown_or_unfinished_command_is_invalid()
         {
             var m = k.Mark;
-            k.Command("help");
             k.Command("foo");
+            k.Command("module");
+            k.Command("device-restart");
+            k.Command("module-Reboot");
+            k.Command("help");
             Assert.True(k.WaitForLine(m, "module-reboot-<module>"));
             Assert.True(k.WaitForLine(m, "[foo] is invalid Command"));
+            Assert.True(k.WaitForLine(m, "[module] is invalid Command"));
+            Assert.True(k.WaitForLine(m, "[device-restart] is invalid Command"));
+            Assert.True(k.WaitForLine(m, "[] is invalid Module"));
         }
 
         [Fact]
@@ -83,8 +90,10 @@ namespace MonitorModule.Tests
             m = k.Mark;
             k.Command("device-reboot-EchoDevice");
             Assert.True(k.WaitForLine(m, "EchoDevice Ready"));
+            k.Command("device-startup-Printer");
             k.Command("device-startup-EchoDevice");
-            Assert.True(k.WaitForLine(m, "EchoDevice is Not Exist"));
+            Assert.True(k.WaitForLine(m, "EchoDevice is Exist"));
+            Assert.DoesNotContain("EchoDevice is Not Exist", k.Output.Substring(m));
         }
 
         [Fact]
@@ -100,6 +109,19 @@ namespace MonitorModule.Tests
             KioskFixture.Kill("UI");
             Assert.True(KioskFixture.Restarted("UI", ui));
             Assert.True(k.WaitForLine(m, "[Middleware] from Monitor", "UI is Crash,Restart Now"));
+
+            // a module whose program cannot be started is tried again
+            var path = RegistryHelper.GetModulPath(Module.KioskMonitor);
+            var kiosk = KioskFixture.Pid("KioskMonitor");
+            k.Command("module-stopmonitor");
+            Thread.Sleep(3000);
+            KioskFixture.Kill("KioskMonitor");
+            Registry.CurrentUser.CreateSubKey(@"Software\Kiosk\KioskMonitor").SetValue("Path", path + ".gone");
+            RegistryHelper.SetModulStatus(Module.KioskMonitor, ModuleStatusEnum.Unknow);
+            k.Command("module-startmonitor");
+            Assert.True(KioskFixture.Wait(() => File.ReadAllText(Path.Combine(k.Dir, "MonitorModule.log")).Contains("Start KioskMonitor Exception"), 60));
+            Registry.CurrentUser.CreateSubKey(@"Software\Kiosk\KioskMonitor").SetValue("Path", path);
+            Assert.True(KioskFixture.Restarted("KioskMonitor", kiosk));
         }
 
         [Fact]
