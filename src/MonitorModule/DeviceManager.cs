@@ -462,6 +462,8 @@ namespace MonitorModule
                 monitorToken.Cancel();
                 MonitorTask.Wait();
                 monitorToken.Dispose();
+                // a second stop finds nothing to cancel
+                monitorToken = null;
             }
         }
 

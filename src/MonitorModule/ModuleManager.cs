@@ -365,6 +365,8 @@ namespace MonitorModule
             {
                 monitorToken.Cancel();
                 monitorToken.Dispose();
+                // a second stop finds nothing to cancel
+                monitorToken = null;
             }
 
         }

@@ -51,6 +51,7 @@ namespace MonitorModule.Tests
         public void Module_stopmonitor_stops_the_watchdog_startup_starts_a_module_and_startmonitor_resumes()
         {
             k.Command("module-stopmonitor");
+            k.Command("module-stopmonitor");
             Thread.Sleep(3000);
             var m = k.Mark;
             Thread.Sleep(3000);
