@@ -455,12 +455,13 @@ namespace MonitorModule
         //StopMonitor
         public void StopMonitor()
         {
-            // Wait blocks until the loop sees the cancellation, which can take up to one
-            // MonitorTimer sleep.
+            // WaitAny blocks until the loop sees the cancellation, which can take up to one
+            // MonitorTimer sleep; unlike Wait it does not throw when the task was cancelled
+            // before it started.
             if (monitorToken != null && canneclToken.CanBeCanceled)
             {
                 monitorToken.Cancel();
-                MonitorTask.Wait();
+                Task.WaitAny(MonitorTask);
                 monitorToken.Dispose();
                 // a second stop finds nothing to cancel
                 monitorToken = null;

@@ -346,7 +346,7 @@ namespace MonitorModule
 
 
                 }
-                else if (md.Status == ModuleStatusEnum.Rebooting && md.StartReboot.Value.AddMinutes(3) < DateTime.Now)
+                else if (md.Status == ModuleStatusEnum.Rebooting && md.StartReboot != null && md.StartReboot.Value.AddMinutes(3) < DateTime.Now)
                 {
 
                     logger.Warn(string.Format("Resstart {0} Timeout,NowRestart Again", md.Module));

@@ -59,6 +59,10 @@ namespace MonitorModule.Tests
 
             var old = KioskFixture.Pid("KioskMonitor");
             KioskFixture.Kill("KioskMonitor");
+            RegistryHelper.SetModulStatus(Module.KioskMonitor, ModuleStatusEnum.Rebooting);
+            new ModuleModel(Module.KioskMonitor).StartReboot = null;
+            k.Command("module-startup-KioskMonitor");
+            Thread.Sleep(2000);
             RegistryHelper.SetModulStatus(Module.KioskMonitor, ModuleStatusEnum.Unknow);
             k.Command("module-startup-KioskMonitor");
             Assert.True(KioskFixture.Restarted("KioskMonitor", old));
