@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading;
 using KMSEntityLib.SystemEnum;
 using Microsoft.Win32;
 
@@ -29,14 +31,34 @@ namespace DataLib.Common
             SetValue(module, "Status", status.ToString());
         }
 
+        private static readonly object Gate = new object();
+
+        /// <summary>
+        /// Mono將每個機碼存成一個整檔改寫的檔案，幾個程式同時寫入會互相蓋掉；讀寫前先鎖住同一個檔案，最多等5秒
+        /// </summary>
+        private static FileStream FileLock()
+        {
+            var fs = new FileStream(Path.Combine(Path.GetTempPath(), "Kiosk.registry.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            for (int i = 0; i < 500; i++)
+            {
+                try { fs.Lock(0, 1); break; }
+                catch (IOException) { Thread.Sleep(10); }
+            }
+            return fs;
+        }
+
         internal static string GetValue(Module module, string name)
         {
+            lock (Gate)
+            using (FileLock())
             using (var key = Registry.CurrentUser.OpenSubKey(Root + module))
                 return key?.GetValue(name) as string;
         }
 
         internal static void SetValue(Module module, string name, string value)
         {
+            lock (Gate)
+            using (FileLock())
             using (var key = Registry.CurrentUser.CreateSubKey(Root + module))
                 key.SetValue(name, value);
         }
