@@ -3,7 +3,6 @@ using System.Threading;
 using DataLib.Common;
 using DataLib.DataModel;
 using KMSEntityLib.SystemEnum;
-using Microsoft.Win32;
 using Xunit;
 
 namespace MonitorModule.Tests
@@ -121,11 +120,11 @@ namespace MonitorModule.Tests
             k.Command("module-stopmonitor");
             Thread.Sleep(3000);
             KioskFixture.Kill("KioskMonitor");
-            Registry.CurrentUser.CreateSubKey(@"Software\Kiosk\KioskMonitor").SetValue("Path", path + ".gone");
+            RegistryHelper.SetValue(Module.KioskMonitor, "Path", path + ".gone");
             RegistryHelper.SetModulStatus(Module.KioskMonitor, ModuleStatusEnum.Unknow);
             k.Command("module-startmonitor");
             Assert.True(KioskFixture.Wait(() => File.ReadAllText(Path.Combine(k.Dir, "MonitorModule.log")).Contains("Start KioskMonitor Exception"), 60));
-            Registry.CurrentUser.CreateSubKey(@"Software\Kiosk\KioskMonitor").SetValue("Path", path);
+            RegistryHelper.SetValue(Module.KioskMonitor, "Path", path);
             Assert.True(KioskFixture.Restarted("KioskMonitor", kiosk));
         }
 
