@@ -35,15 +35,15 @@ namespace MonitorModule
             var init = Task.Factory.StartNew(() => { wm = new MonitorManager(mConnection, logger, mode); });
             string cmd = string.Empty;
             string[] cmds;
-            while ((true))
+            while (true)
             {
                 Console.Write("command >");
                 cmd = Console.ReadLine();
                 // Once the input has ended no more commands come; the watchers go on running.
                 if (cmd == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
-                // Both separators are the same character, so "module-reboot-monitor" splits into
-                // three parts; an empty line yields one empty part and is ignored below.
-                cmds = cmd.Split('-', '-');
+                // "module-reboot-monitor" splits into three parts; an empty line yields one empty
+                // part and is ignored below.
+                cmds = cmd.Split('-');
                 if (CmdMap.ContainsKey(cmds[0].ToLower()))
                 {
                     // The handler gets the whole split array, with the command word still at index
