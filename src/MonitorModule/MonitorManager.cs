@@ -56,7 +56,7 @@ namespace MonitorModule
             {
                 if (moduleManager == null)
                 {
-                    moduleManager = new ModuleManager(mConnection, new Action<string, string>(PostModuleErrToMiddleWare));
+                    moduleManager = new ModuleManager(mConnection, PostModuleErrToMiddleWare);
                 }
                 return moduleManager;
             }
@@ -68,7 +68,7 @@ namespace MonitorModule
             {
                 if (deviceManager == null)
                 {
-                    deviceManager = new DeviceManager(mConnection, RootPath, new Action<string, string>(PostDeviceErrToMiddleWare));
+                    deviceManager = new DeviceManager(mConnection, RootPath, PostDeviceErrToMiddleWare);
 
                 }
                 return deviceManager;
@@ -106,7 +106,7 @@ namespace MonitorModule
         {
             // Registered before anything else so a crash during the rest of construction is still
             // posted to Middleware.
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += UnhandledException;
             RootPath = Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(GetType()).Location);
             // Replaces the connection the base constructor received with the instance looked up by
             // this module's own name.
@@ -129,7 +129,7 @@ namespace MonitorModule
             m.Parmas = JsonConvert.SerializeObject(kel);
             LogError(e.ExceptionObject);
             // Logged locally first, so the error is kept even if posting to Middleware fails.
-            mConnection.PostMessage<ModuleRequestDataModel>(Module.Middleware.ToString(), m);
+            mConnection.PostMessage(Module.Middleware.ToString(), m);
         }
         #endregion
 
@@ -156,8 +156,7 @@ namespace MonitorModule
             LogInfo("SendAction Device=[" + command.DeviceName + "] ");
             try
             {
-                string res = device.SendAction(command.Paremater);
-                return res;
+                return device.SendAction(command.Paremater);
             }
             catch (Exception ex)
             {
@@ -203,11 +202,11 @@ namespace MonitorModule
                     {
                         try
                         {
-                            device.PostActionWithCallback(command.Paremater, new Action<string>(res =>
+                            device.PostActionWithCallback(command.Paremater, res =>
                             {
                                 UICallback(res, command);
                             }
-                            ));
+                            );
                         }
                         catch (Exception ex)
                         {
@@ -233,7 +232,7 @@ namespace MonitorModule
             // CallbackId.
             m.Parmas = JsonConvert.SerializeObject(new string[] { res, command.CallbackId });
             m.ReviceMethordName = command.Callback;
-            mConnection.PostMessage<ModuleRequestDataModel>(command.ReponseModule.ToString(), m);
+            mConnection.PostMessage(command.ReponseModule.ToString(), m);
 
         }
 
@@ -303,7 +302,7 @@ namespace MonitorModule
                                 {
                                     ModuleRequestDataModel mode = DeviceManager.PrepareStatusData(ar.JoBId);
                                     mode.JoBId = ar.JoBId;
-                                    mConnection.PostMessage<ModuleRequestDataModel>(Module.Middleware.ToString(), mode);
+                                    mConnection.PostMessage(Module.Middleware.ToString(), mode);
                                     // The job is marked Accepted only after the status message has
                                     // been posted.
                                     if (job != null)
@@ -363,7 +362,7 @@ namespace MonitorModule
             string Context = JsonConvert.SerializeObject(new { moduleName = moduleName, info = info });
             var m = LogHelper.PrepareRemoteLog(CurrentModule, LogCategory.Module, Context, ModuleRequestCommand.PostLog, LogLevel.Critical);
             LogInfo(Context);
-            mConnection.PostMessage<ModuleRequestDataModel>(Module.Middleware.ToString(), m);
+            mConnection.PostMessage(Module.Middleware.ToString(), m);
 
         }
         private void PostDeviceErrToMiddleWare(string info, string deviceName)
@@ -371,7 +370,7 @@ namespace MonitorModule
             string Context = JsonConvert.SerializeObject(new { deviceName = deviceName, info = info });
             var m = LogHelper.PrepareRemoteLog(CurrentModule, LogCategory.Device, Context, ModuleRequestCommand.PostLog, LogLevel.Critical);
             LogInfo(Context);
-            mConnection.PostMessage<ModuleRequestDataModel>(Module.Middleware.ToString(), m);
+            mConnection.PostMessage(Module.Middleware.ToString(), m);
         }
         /// <summary>
         /// 啟動監控
@@ -386,13 +385,13 @@ namespace MonitorModule
             {
                 // Device and module managers are built in parallel; WaitAll makes sure both exist
                 // before the watch mode is applied.
-                deviceManager = new DeviceManager(mConnection, RootPath, new Action<string, string>(PostDeviceErrToMiddleWare));
+                deviceManager = new DeviceManager(mConnection, RootPath, PostDeviceErrToMiddleWare);
             }));
 
             //*** module initial ***//
             taskStartupMonitor.Add(Task.Factory.StartNew(() =>
             {
-                moduleManager = new ModuleManager(mConnection, new Action<string, string>(PostModuleErrToMiddleWare));
+                moduleManager = new ModuleManager(mConnection, PostModuleErrToMiddleWare);
             }));
 
             Task.WaitAll(taskStartupMonitor.ToArray());
@@ -401,7 +400,6 @@ namespace MonitorModule
             // e.g. Device stops the module watcher.
             if (mode != WatchMode.Both && mode != WatchMode.Device) this.DeviceManager.StopMonitor();
             if (mode != WatchMode.Both && mode != WatchMode.Module) this.ModuleManager.StopMonitor();
-            return;
 
         }
 
