@@ -416,9 +416,9 @@ namespace MonitorModule
                        {
                            KioskStatus kiosk = new KioskStatus();
                            Hashtable reourceTable = new Hashtable();
-                           var allProcess = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+                           var processName = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
 
-                           var pc = new System.Diagnostics.PerformanceCounter("Processor", "% Processor Time", allProcess);
+                           var pc = new System.Diagnostics.PerformanceCounter("Processor", "% Processor Time", processName);
 
                            ModuleList.ForEach((m) =>
                            {
@@ -471,13 +471,13 @@ namespace MonitorModule
                            UInt64 freesize = 0;
                            foreach (DriveInfo d in DriveInfo.GetDrives())
                            {
-                               if (d.IsReady == true && d.Name.ToUpper().IndexOf("C:") >= 0)
+                               if (d.IsReady && d.Name.ToUpper().IndexOf("C:") >= 0)
                                {
                                    // Whole GB by integer division, for example 256060514304 /
                                    // 1073741824 = 238. If several ready drives match "C:", the
                                    // last one wins.
-                                   totalsize = Convert.ToUInt64(d.TotalSize.ToString()) / Convert.ToUInt64(1024 * 1024 * 1024);
-                                   freesize = Convert.ToUInt64(d.TotalFreeSpace.ToString()) / Convert.ToUInt64(1024 * 1024 * 1024);
+                                   totalsize = (UInt64)d.TotalSize / (1024 * 1024 * 1024);
+                                   freesize = (UInt64)d.TotalFreeSpace / (1024 * 1024 * 1024);
                                }
                            }
 
@@ -487,8 +487,8 @@ namespace MonitorModule
                            {
                                kiosk.cpu = Convert.ToString(cpuTotal.NextValue());
                                kiosk.memory = Convert.ToString(Math.Floor(Convert.ToDecimal(memoryTotal.NextValue())));
-                               kiosk.totalDiskSize = Convert.ToString(Math.Floor(Convert.ToDecimal(totalsize)));
-                               kiosk.freeDiskSize = Convert.ToString(Math.Floor(Convert.ToDecimal(freesize)));
+                               kiosk.totalDiskSize = Convert.ToString(totalsize);
+                               kiosk.freeDiskSize = Convert.ToString(freesize);
                                kiosk.macAddress = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
                                .Where(m => m.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up).First().GetPhysicalAddress().ToString();
                                // Takes the host's first address. The long-based IPAddress route
@@ -500,7 +500,6 @@ namespace MonitorModule
                            {
 
                                logger.Error("KIOSK STATUS Exception : " + exp.Message);
-                               ;
                            }
                            reourceTable.Add("Total",
                                 new Hashtable
@@ -515,11 +514,11 @@ namespace MonitorModule
                                 },
                                  {
                                     "TotalSize",
-                                    string.Format("{0} GB", Math.Floor(Convert.ToDecimal(totalsize)))
+                                    string.Format("{0} GB", totalsize)
                                 },
                                 {
                                             "FreeSpace",
-                                            string.Format("{0} GB", Math.Floor(Convert.ToDecimal(freesize)))
+                                            string.Format("{0} GB", freesize)
                                         }
                             });
                            // Always true, because "Total" is added just above.
