@@ -422,7 +422,7 @@ namespace KioskMonitor
     {
       Process[] processes = Process.GetProcessesByName(appName);
 
-      return processes.Length == 0 ? false : true;
+      return processes.Length > 0;
     }
 
     private void LaunchDelayTime_TextChanged(object sender, TextChangedEventArgs e)
