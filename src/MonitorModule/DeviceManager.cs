@@ -160,7 +160,7 @@ namespace MonitorModule
 
                 try
                 {
-                    Result = DataLib.Common.LogHelper.PrepareRemoteLog(
+                    Result = LogHelper.PrepareRemoteLog(
                         Module.MonitorModule,
                         LogCategory.Device,
                         JsonConvert.SerializeObject(dict),
@@ -324,7 +324,7 @@ namespace MonitorModule
         /// <summary>
         ///     [20160622] 取得Logger
         /// </summary>
-        private log4net.ILog logger = DataLib.Common.LogHelper.GeneruteLogger(typeof(DeviceManager));
+        private log4net.ILog logger = LogHelper.GeneruteLogger(typeof(DeviceManager));
 
         /// <summary>
         /// 記錄Device create狀態的DIC

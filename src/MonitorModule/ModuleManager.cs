@@ -375,10 +375,10 @@ namespace MonitorModule
 
         private ModuleRequestDataModel PrepareStatusData(Hashtable result)
         {
-            return DataLib.Common.LogHelper.PrepareRemoteLog(
+            return LogHelper.PrepareRemoteLog(
               Module.MonitorModule,
                 LogCategory.Kiosk,
-              Newtonsoft.Json.JsonConvert.SerializeObject(result),
+              JsonConvert.SerializeObject(result),
               ModuleRequestCommand.RemoteLogAdd);
         }
 
