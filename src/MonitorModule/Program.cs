@@ -139,12 +139,7 @@ namespace MonitorModule
                 "module",
                 (string[] cmd)=>{
 
-                    // The sub-command matches a ModuleCmd key in any letter case; "module" alone or
-                    // an unknown sub-command is reported as invalid.
-                    if (cmd.Length > 1 && ModuleCmd.ContainsKey(cmd[1].ToLower()))
-                        ModuleCmd[cmd[1].ToLower()](cmd.Length>2?cmd[2]:null);
-                    else
-                        Console.WriteLine("[{0}] is invalid Command ", string.Join("-", cmd));
+                    Dispatch(ModuleCmd, cmd);
 
                 }
             },
@@ -152,17 +147,26 @@ namespace MonitorModule
                 "device",
                 (string[] cmd)=>{
 
-                    // As for "module"; a device that cannot be loaded has been reported by GetDevice
-                    // when it throws, and the console goes on.
-                    if (cmd.Length > 1 && DeviceCmd.ContainsKey(cmd[1].ToLower()))
-                        try { DeviceCmd[cmd[1].ToLower()](cmd.Length>2?cmd[2]:null); }
-                        catch (Exception e) { Console.WriteLine(e.Message); }
-                    else
-                        Console.WriteLine("[{0}] is invalid Command ", string.Join("-", cmd));
+                    // A device that cannot be loaded has been reported by GetDevice when it throws,
+                    // and the console goes on.
+                    try { Dispatch(DeviceCmd, cmd); }
+                    catch (Exception e) { Console.WriteLine(e.Message); }
 
                 }
             }
         };
+
+        /// <summary>
+        /// The sub-command matches a key of map in any letter case; the command word alone or an
+        /// unknown sub-command is reported as invalid.
+        /// </summary>
+        static void Dispatch(Dictionary<string, Action<string>> map, string[] cmd)
+        {
+            if (cmd.Length > 1 && map.ContainsKey(cmd[1].ToLower()))
+                map[cmd[1].ToLower()](cmd.Length > 2 ? cmd[2] : null);
+            else
+                Console.WriteLine("[{0}] is invalid Command ", string.Join("-", cmd));
+        }
 
     }
 }
